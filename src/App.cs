@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using AldaLio.Core;
 using AldaLio.Interop;
+using HotKeyManager = AldaLio.Interop.HotKeyManager;
 using AldaLio.Services;
 using AldaLio.UI;
 

@@ -8,7 +8,7 @@ namespace AldaLio;
 public static class HotkeyUtil
 {
     /// <summary>Builds a Windows virtual-key code plus modifier flags from an Avalonia key event.</summary>
-    public static (uint Vk, uint Mods, string Display)? FromKeyEvent(Key key, KeyModifiers modifiers)
+    public static (uint keyCode, uint mods, string display)? FromKeyEvent(Key key, KeyModifiers modifiers)
     {
         var vk = VkFromKey(key);
         if (vk == 0)

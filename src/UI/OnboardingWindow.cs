@@ -8,7 +8,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AldaLio.Core;
-using HK = global::AldaLio.UI.HotkeyUtil;
+using AldaLio.Services;
+using HK = global::AldaLio.HotkeyUtil;
 
 namespace AldaLio.UI;
 
