@@ -215,6 +215,7 @@ public static class CloudAccount
         await AcknowledgeSignInAsync(code, deviceId, token);
         if (Store.GetAppToken() != token) return;   // signed out/in meanwhile — don't sync a stale account
         await SyncAccountAsync();
+        BeginPurchaseMonitoring();
     }
 
     static async Task AcknowledgeSignInAsync(string code, string deviceId, string token)

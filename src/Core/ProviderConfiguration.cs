@@ -188,7 +188,7 @@ internal static class ProviderConfiguration
                             refreshed = true;
                             if (await Refresh()) { restart = true; break; }
                         }
-                        throw new RewriteException("The model returned no text.");
+                        throw new RewriteException(provider == ProviderKind.Gemini && GeminiErrors.EmptyMessage(json) is { } why ? why : "The model returned no text.");
                     }
                     return result;
                 }

@@ -803,6 +803,7 @@ public sealed class SettingsWindow : Window
         else if (isNew)
         {
             Store.Actions.Add(working);
+            Store.PreserveExplicitProviderChoice(working.Id);
         }
         else
         {
