@@ -525,9 +525,9 @@ public static class CloudAccount
         }
         catch (CloudException e)
         {
-            // Only an account 401 clears sign-in; a guest 401 that survives the one retry just
-            // surfaces as an error.
-            if (!guest && e.Status == 401) Store.CloudSignOut();
+            // Only a 401 for the account still signed in clears sign-in; a guest 401 that survives
+            // the one retry just surfaces as an error.
+            if (!guest && e.Status == 401 && Store.GetAppToken() == token) { Store.CloudSignOut(); NotifyChanged(); }
             // Still over cap despite our local count (clock/state drift): show the
             // honest upsell rather than implying a network problem.
             if (e.Code == "guest_cap_reached") Store.SetGuestFreeUsed(50);
@@ -658,12 +658,13 @@ public static class CloudAccount
             try
             {
                 await SendPromptsAsync(pending);
-                // The pull may have replaced the local list; this puts back the set that was just
-                // pushed, so local and cloud agree.
-                Store.ReplaceActions(pendingActions);
-                NotifyChanged();
             }
             catch { }
+            // The pull may have replaced the local list; this puts back the set that was just
+            // pushed, so local and cloud agree, or, if the push failed, so a later push still
+            // carries the local actions.
+            Store.ReplaceActions(pendingActions);
+            NotifyChanged();
         }
         catch { }
     }

@@ -73,8 +73,8 @@ public static class Brand
             BorderBrush = gradient ? null : new SolidColorBrush(Color.Parse("#3A3D4A")),
             BorderThickness = new Thickness(1),
             BoxShadow = gradient
-                ? BoxShadows.Parse($"0 {size * 0.05} {size * 0.14} 0 #2E8B5CF6")
-                : BoxShadows.Parse($"0 {size * 0.05} {size * 0.14} 0 #24000000"),
+                ? BoxShadows.Parse(FormattableString.Invariant($"0 {size * 0.05} {size * 0.14} 0 #2E8B5CF6"))
+                : BoxShadows.Parse(FormattableString.Invariant($"0 {size * 0.05} {size * 0.14} 0 #24000000")),
             Child = new Grid
             {
                 Children =

@@ -510,6 +510,8 @@ public sealed class OnboardingWindow : Window
             Foreground = Brand.Muted,
             TextWrapping = TextWrapping.Wrap,
         });
+        // A revisit takes the host back from the previous visit's column first.
+        (_signInHost.Parent as Panel)?.Children.Remove(_signInHost);
         signInCol.Children.Add(_signInHost);
         var signInCard = Brand.Card(signInCol, 12, 14, 12);
 
@@ -522,6 +524,7 @@ public sealed class OnboardingWindow : Window
         ownKeyCol.Children.Add(StepLabel(2, "Add your own AI key (optional)"));
         ownKeyCol.Children.Add(new TextBlock { Text = "Provider", FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Brand.Muted });
         ownKeyCol.Children.Add(providerCombo);
+        (_setupHost.Parent as Panel)?.Children.Remove(_setupHost);
         ownKeyCol.Children.Add(_setupHost);
         var ownKeyCard = Brand.Card(ownKeyCol, 12, 14, 12);
 

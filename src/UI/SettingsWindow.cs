@@ -665,7 +665,6 @@ public sealed class SettingsWindow : Window
         };
         var dismiss = Brand.GhostButton("Dismiss");
         dismiss.VerticalAlignment = VerticalAlignment.Center;
-        dismiss.Click += (_, _) => Store.SetRewriteTrouble(false);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.VerticalAlignment = VerticalAlignment.Center;
@@ -686,6 +685,7 @@ public sealed class SettingsWindow : Window
             Background = new SolidColorBrush(Color.Parse("#FFF6E7"), 1),
             Child = grid,
         };
+        dismiss.Click += (_, _) => { Store.SetRewriteTrouble(false); banner.IsVisible = false; };
         return banner;
     }
 

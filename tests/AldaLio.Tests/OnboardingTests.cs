@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -18,7 +19,11 @@ public class OnboardingTests
     public void AddingTheExamplesAndSkippingSavesThemAndMarksOnboarded()
     {
         TestHome.Reset();
+        // A culture that writes a comma as the decimal separator must not break the logo.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var window = new OnboardingWindow();
+        CultureInfo.CurrentCulture = culture;
         var completed = false;
         window.Completed += () => completed = true;
         window.Show();
@@ -27,6 +32,10 @@ public class OnboardingTests
         Click(window, "Continue");
         Click(window, "+  Add these to my Actions");
         Assert.False(window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "✓  Added to your Actions")).IsEnabled);
+        // Back to the setup page builds it again from the same key and sign-in panels.
+        Click(window, "Continue");
+        Click(window, "Continue");
+        Click(window, "Back");
         Click(window, "Skip");
 
         Assert.True(completed);
