@@ -450,7 +450,7 @@ public static class CloudAccount
                 "/api/session/guest", HttpMethod.Post,
                 new { platform = Platform, deviceId = Store.CloudDeviceId }, authed: false);
             if (resp == null || resp.token.Length == 0)
-                throw new RewriteException("Couldn't start the free trial. Please try again.", retryable: true);
+                throw new RewriteException("Couldn't start the free trial. Please try again.", reportable: true);
             Store.SetGuestToken(resp.token);
             // Uses a fixed limit of 50: freeRemaining 47 gives 3 used.
             Store.SetGuestFreeUsed(50 - resp.freeRemaining);
@@ -467,7 +467,7 @@ public static class CloudAccount
         var guest = token.Length == 0;   // SIGNED-OUT USERS: 50 free rewrites, identified by a device token
         // Checked locally first, so an exhausted guest fails without a network call.
         if (guest && Store.GuestFreeUsed >= 50)
-            throw new RewriteException("You've used your 50 free rewrites. Sign in to continue with 1,000 account rewrites.", retryable: false);
+            throw new RewriteException("You've used your 50 free rewrites. Sign in to continue with 1,000 account rewrites.", reportable: false);
         try
         {
             // Guest mode uses its device access token instead of the Google app token.
@@ -494,7 +494,7 @@ public static class CloudAccount
                     "/api/rewrite", HttpMethod.Post, payload, authed: true, authToken: bearer);
             }
             if (Store.GetAppToken() != token)  // account changed mid-request: don't attribute usage/text
-                throw new RewriteException("Your account changed during the rewrite. Please try again.", retryable: false);
+                throw new RewriteException("Your account changed during the rewrite. Please try again.", reportable: false);
             if (!guest && resp?.plan != null) Store.SetCloudPlan(resp.plan);
             if (resp?.freeRemaining != null)  // usage rides on the rewrite response
             {
@@ -520,7 +520,7 @@ public static class CloudAccount
             if (!guest && resp != null && resp.promptsRev > Store.GetPromptsRev()) _ = PullPromptsAsync();
             var outText = (resp?.text ?? "").Trim();
             if (outText.Length == 0)
-                throw new RewriteException("The built-in AI returned nothing. Please try again.", retryable: true);
+                throw new RewriteException("The built-in AI returned nothing. Please try again.", reportable: true);
             return outText;
         }
         catch (CloudException e)
@@ -542,18 +542,18 @@ public static class CloudAccount
                 "rate_limited" => "The built-in AI reached its fair-use limit. Try again shortly.",
                 _ => "The built-in AI is unavailable right now. Please try again.",
             };
-            // Listed codes need user action or time, so retry is off for them; any unknown code
-            // stays retryable.
-            var retryable = e.Code is not ("sign_in_required" or "free_cap_reached" or "guest_cap_reached"
+            // Listed codes need user action or time, so they are not reported; any unknown code
+            // stays reportable.
+            var reportable = e.Code is not ("sign_in_required" or "free_cap_reached" or "guest_cap_reached"
                 or "not_activated" or "text_too_long" or "device_not_registered" or "instructions_too_long" or "rate_limited");
-            throw new RewriteException(msg, retryable);
+            throw new RewriteException(msg, reportable);
         }
         catch (RewriteException) { throw; }
         catch
         {
             // The RewriteExceptions raised above are rethrown unchanged by the previous catch;
             // only other failures become this network message.
-            throw new RewriteException("Network error reaching the built-in AI. Please try again.", retryable: true);
+            throw new RewriteException("Network error reaching the built-in AI. Please try again.", reportable: true);
         }
     }
 

@@ -10,5 +10,5 @@ namespace AldaLio.Core;
 public sealed class RewriteException : Exception
 {
     public bool Reportable { get; }
-    public RewriteException(string message, bool retryable = true) : base(message) => Reportable = retryable;
+    public RewriteException(string message, bool reportable = true) : base(message) => Reportable = reportable;
 }

@@ -55,7 +55,7 @@ public static class RewriteClient
         if (kind == ProviderKind.AldaLio) return await CloudAccount.RewriteAsync(action.Prompt, text, action.Id);
         var key = Store.GetApiKey(kind);
         if (key.Length == 0)
-            throw new RewriteException($"Add your {kind.DisplayName()} key in Settings → AI keys, or switch this action to the built-in AI.", retryable: false);
+            throw new RewriteException($"Add your {kind.DisplayName()} key in Settings → AI keys, or switch this action to the built-in AI.", reportable: false);
         var model = string.IsNullOrWhiteSpace(action.Model) ? kind.DefaultModel() : action.Model;
         return await ProviderConfiguration.Rewrite(kind, model, key, action.Prompt, text, Http);
     }

@@ -35,7 +35,7 @@ public sealed class RewriteCoordinator
             {
                 var text = FocusedText.ReadSelection(out userClipboard);
                 if (string.IsNullOrWhiteSpace(text))
-                    throw new RewriteException("There is no text to rewrite here. Select some text and try again.", retryable: false);
+                    throw new RewriteException("There is no text to rewrite here. Select some text and try again.", reportable: false);
                 LoaderShow?.Invoke();
                 string result;
                 try { result = await RewriteClient.RewriteAsync(action, text); }
