@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
-using Diagnostics = System.Diagnostics.Process;
+using Process = System.Diagnostics.Process;
 
 namespace AldaLio.Core;
 
@@ -30,7 +30,7 @@ public static class CloudAccount
         // Monitoring starts before the browser opens, and only when signed in, since
         // BeginPurchaseMonitoring returns early otherwise.
         BeginPurchaseMonitoring();
-        Diagnostics.Start(new System.Diagnostics.ProcessStartInfo(AppMeasurement.CheckoutUrl) { UseShellExecute = true });
+        Process.Start(new System.Diagnostics.ProcessStartInfo(AppMeasurement.CheckoutUrl) { UseShellExecute = true });
     }
 
     /// <summary>Poll /me in the background for a fresh license, stopping on its own.
@@ -283,7 +283,7 @@ public static class CloudAccount
 
     // Seams so client behavior can be tested without controlling a real
     // system browser or depending on network timing.
-    static Action<string> BrowserLauncher = url => Diagnostics.Start(new System.Diagnostics.ProcessStartInfo
+    static Action<string> BrowserLauncher = url => Process.Start(new System.Diagnostics.ProcessStartInfo
     {
         FileName = url,
         UseShellExecute = true

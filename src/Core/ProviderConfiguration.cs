@@ -46,8 +46,8 @@ internal static class ProviderConfiguration
             var suffixes = new Dictionary<string, string> { ["gemini"] = "googleapis.com", ["groq"] = "groq.com", ["grok"] = "x.ai", ["openai"] = "openai.com" };
             foreach (var provider in Providers.All.Select(Providers.Id))
             {
-                var provider0 = providers[provider]!.AsObject();
-                var url = provider0["baseUrl"]!.GetValue<string>();
+                var spec = providers[provider]!.AsObject();
+                var url = spec["baseUrl"]!.GetValue<string>();
                 // The compatible provider's recipe must not carry a host; its base URL comes from
                 // Store instead.
                 if (provider == "openai_compatible") { if (url != "") return false; }
@@ -60,14 +60,14 @@ internal static class ProviderConfiguration
                     if (parsed.Scheme != "https" || parsed.UserInfo != "" || parsed.Query != "" || parsed.Fragment != "" || !parsed.IsDefaultPort || (parsed.Host != suffix && !parsed.Host.EndsWith("." + suffix, StringComparison.Ordinal))) return false;
                 }
                 // A CR or LF in a header value could split it into extra header lines.
-                if (provider0["headers"]!.AsObject().Any(pair => pair.Value!.GetValue<string>().Any(c => c is '\r' or '\n'))) return false;
+                if (spec["headers"]!.AsObject().Any(pair => pair.Value!.GetValue<string>().Any(c => c is '\r' or '\n'))) return false;
                 foreach (var field in new[] { "models", "fallbackModels" })
                 {
-                    var values = provider0[field]!.AsArray();
+                    var values = spec[field]!.AsArray();
                     if (values.Count > 256 || values.Any(value => value is not JsonValue v || !v.TryGetValue<string>(out _))) return false;
                 }
-                if (!RequestValid(provider0["keyCheck"]!.AsObject())) return false;
-                var variants = provider0["variants"]!.AsArray();
+                if (!RequestValid(spec["keyCheck"]!.AsObject())) return false;
+                var variants = spec["variants"]!.AsArray();
                 if (variants.Count is < 1 or > 16) return false;
                 foreach (var variant in variants)
                 {
