@@ -63,7 +63,7 @@ public sealed class OnboardingWindow : Window
             Margin = new Thickness(40, 8, 40, 0),
         };
 
-        // 0) title bar row with the Skip link (right side)
+        // Title bar row with the Skip link (right side)
         _skipButton = Brand.GhostButton("Skip");
         // Skip ends onboarding exactly like finishing: actions saved and onboarding marked done.
         _skipButton.Click += (_, _) => Complete();
@@ -71,7 +71,7 @@ public sealed class OnboardingWindow : Window
         _skipButton.HorizontalAlignment = HorizontalAlignment.Right;
         titleBar.Children.Add(_skipButton);
 
-        // 1) bottom bar: Back ••••• dots ••••• Continue
+        // Bottom bar: Back ••••• dots ••••• Continue
         _backButton = Brand.GhostButton("Back");
         _backButton.Click += (_, _) => Navigate(-1);
         _dots = new StackPanel
@@ -170,7 +170,7 @@ public sealed class OnboardingWindow : Window
                 Width = selected ? 22 : 7,
                 Height = 7,
                 CornerRadius = new CornerRadius(3.5),
-                Background = selected ? (IBrush)Brand.Gradient() : new SolidColorBrush(Color.Parse("#33000000")),
+                Background = selected ? Brand.Gradient() : new SolidColorBrush(Color.Parse("#33000000")),
             });
         }
     }
@@ -645,7 +645,7 @@ public sealed class OnboardingWindow : Window
         // The provider is copied so an in-flight save still stores the key under the provider this
         // panel was built for, even if the combo changes before validation returns.
         var provider = _provider;
-        async void OnSave(object a, RoutedEventArgs b)
+        async void OnSave(object sender, RoutedEventArgs e)
         {
             // The key is sanitised before testing, and only this cleaned value is written back to
             // the box and stored. A failed test stores nothing.
@@ -850,14 +850,14 @@ public sealed class OnboardingWindow : Window
         if (captured != null)
         {
             var action = Store.Actions[0];
-            action.KeyCode = captured.Value.Item1;
-            action.Modifiers = captured.Value.Item2;
-            action.HotkeyDisplay = captured.Value.Item3;
+            action.KeyCode = captured.Value.keyCode;
+            action.Modifiers = captured.Value.mods;
+            action.HotkeyDisplay = captured.Value.display;
             // The captured shortcut is saved immediately, not deferred to Complete, so it persists
             // even if the window is closed without finishing.
             Store.SaveActions();
 
-            _hotkeyButton.Content = captured.Value.Item3;
+            _hotkeyButton.Content = captured.Value.display;
             _capturing = false;
             e.Handled = true;
         }
