@@ -108,7 +108,7 @@ public static class Brand
 
         // The first GLogo call loads the bitmap through the Lazy, and every later logo reuses that
         // same Bitmap. Uniform stretch keeps the mark's aspect inside the 1.08 × size box.
-        var logoMark = new Image
+        var mark = new Image
         {
             Source = GMark.Value,
             Width = size * 1.08,
@@ -116,7 +116,7 @@ public static class Brand
             Stretch = Stretch.Uniform
         };
         // Gives the image an accessible name, since it carries no text of its own.
-        AutomationProperties.SetName(logoMark, "G");
+        AutomationProperties.SetName(mark, "G");
 
         // Row width is Ctrl key 1.38 + spacing 0.12 + mark 1.08 = 2.58 × size, which matches the
         // Grid width below. Size 30 gives 41.4 + 3.6 + 32.4 = 77.4.
@@ -128,7 +128,7 @@ public static class Brand
             Children =
             {
                 Key("Ctrl", false, size * 1.38),
-                logoMark
+                mark
             }
         };
 
