@@ -85,17 +85,16 @@ public sealed class SettingsWindow : Window
         var rail = new StackPanel { Spacing = 3, Margin = new Thickness(10, 12, 10, 12) };
         rail.Children.Add(new Border { Child = Brand.GLogo(20), Margin = new Thickness(6, 2, 0, 14), HorizontalAlignment = HorizontalAlignment.Left });
         // The order here sets the rail order, and index 0 must stay the home pane.
-        var pages = new[] { ("⌂", "Home", (Control)homePane), ("≡", "Actions", actionsPane), ("✦", "AI keys", keysPane), ("⚙", "General", generalPane) };
+        var pages = new[] { ("⌂", "Home", homePane), ("≡", "Actions", actionsPane), ("✦", "AI keys", keysPane), ("⚙", "General", generalPane) };
         var buttons = new List<Button>();
-        foreach (var page in pages)
+        foreach (var (glyph, label, pane) in pages)
         {
-            var page0 = page;
-            var button = RailButton(page0.Item1, page0.Item2);
+            var button = RailButton(glyph, label);
             button.Click += (_, _) =>
             {
                 // Every pane is hidden, then only the picked one comes back.
-                foreach (var item in pages) item.Item3.IsVisible = false;
-                page0.Item3.IsVisible = true;
+                foreach (var (_, _, other) in pages) other.IsVisible = false;
+                pane.IsVisible = true;
                 // The buttons list is complete by the time any click runs.
                 foreach (var other in buttons) StyleRail(other, false);
                 StyleRail(button, true);
@@ -393,10 +392,10 @@ public sealed class SettingsWindow : Window
         stack.Children.Add(_accountPanel);
 
         // Rewrite trouble report and update card
-        var updateCheck = new StackPanel { Spacing = 10, Margin = new Thickness(0, 18, 0, 0), MaxWidth = 560, HorizontalAlignment = HorizontalAlignment.Left };
-        updateCheck.Children.Add(BuildUpdateRow());
-        updateCheck.Children.Add(updateBanner);
-        stack.Children.Add(updateCheck);
+        var troubleAndUpdate = new StackPanel { Spacing = 10, Margin = new Thickness(0, 18, 0, 0), MaxWidth = 560, HorizontalAlignment = HorizontalAlignment.Left };
+        troubleAndUpdate.Children.Add(BuildTroubleReportRow());
+        troubleAndUpdate.Children.Add(updateBanner);
+        stack.Children.Add(troubleAndUpdate);
 
         var measurement = new CheckBox { Content = "Measure Facebook ads (optional)", IsChecked = AppMeasurement.Enabled, IsEnabled = AppMeasurement.Configured || AppMeasurement.Enabled, Foreground = Brand.Ink, Margin = new Thickness(0, 20, 0, 0) };
         var measurementNote = new TextBlock
@@ -616,7 +615,7 @@ public sealed class SettingsWindow : Window
         return grid;
     }
 
-    private Control BuildUpdateRow()
+    private Control BuildTroubleReportRow()
     {
         // The trouble flag is read once, when the window is built. With no trouble, a hidden
         // placeholder keeps the layout slot.
