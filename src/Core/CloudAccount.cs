@@ -595,9 +595,9 @@ public static class CloudAccount
             var existing = new Dictionary<string, RewriteAction>();
             // If two local actions share an Id, the later one wins.
             foreach (var act in Store.Actions) existing[act.Id] = act;
-            // Rescue code awaits belonging to older (pre-sign-in) actions that the
+            // Rescue shortcuts belonging to older (pre-sign-in) actions that the
             // cloud didn't return: if exactly one remote action has the same name,
-            // transfer the code binding so the awaits still resolve. (Names are NOT
+            // transfer the shortcut binding so the hotkey still works. (Names are NOT
             // unique — duplicates are skipped rather than guessed.)
             var remoteIds = resp.actions.Select(a => a.id).ToHashSet();
             var orphansByName = Store.Actions.Where(a => !remoteIds.Contains(a.Id)).GroupBy(a => a.Name)

@@ -162,8 +162,8 @@ internal static class ProviderConfiguration
                 // recipe's baseUrl is used.
                 if (baseUrl == Providers.DefaultBaseUrl(provider)) baseUrl = spec["baseUrl"]!.GetValue<string>();
                 // The model is escaped only for the path. Headers and body get the raw name.
-                var requestCandidate = new Dictionary<string, string>(vars) { ["model"] = Uri.EscapeDataString(candidate) };
-                var path = ProviderRecipe.Render(request["path"]!, requestCandidate).GetValue<string>();
+                var pathVars = new Dictionary<string, string>(vars) { ["model"] = Uri.EscapeDataString(candidate) };
+                var path = ProviderRecipe.Render(request["path"]!, pathVars).GetValue<string>();
                 using var message = new HttpRequestMessage(new HttpMethod(request["method"]!.GetValue<string>()), baseUrl.TrimEnd('/') + path);
                 foreach (var header in ProviderRecipe.Render(spec["headers"], vars).AsObject())
                     message.Headers.TryAddWithoutValidation(header.Key, header.Value!.GetValue<string>());

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AldaLio.Core;
 using AldaLio.Services;
-using HK = global::AldaLio.HotkeyUtil;
 
 namespace AldaLio.UI;
 
@@ -846,7 +845,7 @@ public sealed class OnboardingWindow : Window
 
         // A null result means the combination was rejected. Capture stays active and the event is
         // not handled, so the user can try another key.
-        var captured = HK.FromKeyEvent(e.Key, e.KeyModifiers);
+        var captured = HotkeyUtil.FromKeyEvent(e.Key, e.KeyModifiers);
         if (captured != null)
         {
             var action = Store.Actions[0];
