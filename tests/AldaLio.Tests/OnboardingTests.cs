@@ -22,8 +22,9 @@ public class OnboardingTests
         // A culture that writes a comma as the decimal separator must not break the logo.
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        var window = new OnboardingWindow();
-        CultureInfo.CurrentCulture = culture;
+        OnboardingWindow window;
+        try { window = new OnboardingWindow(); }
+        finally { CultureInfo.CurrentCulture = culture; }
         var completed = false;
         window.Completed += () => completed = true;
         window.Show();
